@@ -16,5 +16,9 @@ public enum EntryFieldKind
     /// <summary>Texto multilinea.</summary>
     Multiline = 5,
     /// <summary>Binario adjunto.</summary>
-    Attachment = 6
+    Attachment = 6,
+    /// <summary>URI otpauth:// de TOTP.</summary>
+    Totp = 7,
+    /// <summary>Secreto TOTP en Base32.</summary>
+    TotpSecret = 8
 }
