@@ -21,5 +21,8 @@ public enum VaultChangeKeyStatus
     FalloTrasConfirmar = 4,
 
     /// <summary>Cambio rechazado.</summary>
-    Rechazado = 5
+    Rechazado = 5,
+
+    /// <summary>Nueva clave guardada; quedan copias con la clave anterior pendientes de purga.</summary>
+    CompletedPendingPurge = 6
 }

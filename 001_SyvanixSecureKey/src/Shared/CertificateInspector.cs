@@ -194,7 +194,7 @@ public static class CertificateInspector
         var state = reference < notBefore || reference > notAfter
             ? CertExpiryState.Expired
             : days <= 30
-                ? CertExpiryState.Warning
+                ? CertExpiryState.ExpiringSoon
                 : CertExpiryState.Valid;
 
         // The thumbprint is SHA-256 over the DER encoding of the certificate only, lowercased, so
