@@ -259,9 +259,9 @@ internal static class SetupEngine
                 // target are deleted.
                 if (string.IsNullOrWhiteSpace(rel) || rel.Contains("..")) continue;
                 string dest = Path.GetFullPath(Path.Combine(fullTarget, rel));
-                // The running executable cannot delete itself. Its removal is deferred to the
-                // helper below.
-                if (string.Equals(dest, selfPath, StringComparison.OrdinalIgnoreCase))
+                // On Windows the running executable cannot delete itself. Its removal is deferred
+                // to the helper below; elsewhere (Mono) it is deleted like any other file.
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && string.Equals(dest, selfPath, StringComparison.OrdinalIgnoreCase))
                 {
                     selfInsideTarget = true;
                     continue;

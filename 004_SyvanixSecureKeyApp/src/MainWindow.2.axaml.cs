@@ -241,7 +241,7 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            if (r.Status != VaultChangeKeyStatus.Saved)
+            if (r.Status != VaultChangeKeyStatus.Guardado)
             {
                 ChangeKeyErrorText.Text = r.Message;
                 ChangeKeyErrorText.IsVisible = true;
@@ -463,6 +463,8 @@ public partial class MainWindow : Window
     {
         m_tmTotp.Interval = TimeSpan.FromSeconds(1);
         m_tmTotp.Tick += (_, _) => UpdateTotpDisplay();
+        GroupList.ItemTemplate = s_groupRowTemplate;
+        EntryList.ItemTemplate = s_entryRowTemplate;
         PopulateCustomKindCombo();
         PopulateSortCombo();
         ReloadUiSettings();
@@ -572,7 +574,7 @@ public partial class MainWindow : Window
         DCertInspectorHeader.Text = UiStrings.Get("cert.inspector_title", m_lang);
         if (HygienePanel.IsVisible && m_session.IsOpen)
         {
-            RefreshHygienePanel(updateStatusBar: false);
+            RefreshHygienePanel();
         }
         if (m_entry != null)
         {
@@ -677,9 +679,9 @@ public partial class MainWindow : Window
         NewCustomKindCombo.ItemsSource = new[]
         {
             new KindChoice { Kind = EntryFieldKind.Text, Label = "Texto" },
-            new KindChoice { Kind = EntryFieldKind.Secret, Label = "Secreto protegido" },
+            new KindChoice { Kind = EntryFieldKind.Protected, Label = "Secreto protegido" },
             new KindChoice { Kind = EntryFieldKind.Date, Label = "Fecha" },
-            new KindChoice { Kind = EntryFieldKind.Numeric, Label = "Número" },
+            new KindChoice { Kind = EntryFieldKind.Number, Label = "Número" },
             new KindChoice { Kind = EntryFieldKind.Url, Label = "URL" },
             new KindChoice { Kind = EntryFieldKind.Multiline, Label = "Multilínea" }
         };
@@ -699,7 +701,7 @@ public partial class MainWindow : Window
             {
                 new SortChoice { Mode = VaultSortMode.TitleAsc, Label = UiStrings.Get("sort.title_asc", m_lang) },
                 new SortChoice { Mode = VaultSortMode.ModifiedDesc, Label = UiStrings.Get("sort.modified_desc", m_lang) },
-                new SortChoice { Mode = VaultSortMode.EntryType, Label = UiStrings.Get("sort.type", m_lang) }
+                new SortChoice { Mode = VaultSortMode.Type, Label = UiStrings.Get("sort.type", m_lang) }
             };
             // The saved index is clamped to the three items. For example, -1 (no selection)
             // becomes 0, which is title ascending.

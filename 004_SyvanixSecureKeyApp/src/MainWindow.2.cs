@@ -286,7 +286,7 @@ namespace Syvanix.SecureKey.App
                 int nGen = m_nLockGen;
                 VaultSaveResult r = await RunSession(() =>
                     VaultSession.ImportKdbxFile(strSrc, bPassword, strKey, strDst, 600000u));
-                if (r.Outcome != VaultSaveOutcome.Ok)
+                if (r.Outcome != VaultSaveOutcome.Guardado)
                 {
                     ShowError("No se pudo importar: " + r.Message);
                     return;
@@ -400,7 +400,7 @@ namespace Syvanix.SecureKey.App
                 CreateBtn.IsEnabled = true;
                 CreateBtn.Content = "Crear base";
             }
-            if (strError == null && r.Outcome != VaultSaveOutcome.Ok) strError = r.Message;
+            if (strError == null && r.Outcome != VaultSaveOutcome.Guardado) strError = r.Message;
             if (strError != null)
             {
                 ShowCreateError(strError);
@@ -713,14 +713,14 @@ namespace Syvanix.SecureKey.App
             {
                 // An external change is shown both in its own banner and as an error, and the file
                 // is not overwritten by this flow.
-                if (r.Outcome == VaultSaveOutcome.ExternalChangeDetected)
+                if (r.Outcome == VaultSaveOutcome.CambioExterno)
                 {
                     ShowExternalChangeBanner(r.Message);
                     ShowSaveBanner(r.Message, fError: true);
                 }
                 else
                 {
-                    if (r.Outcome == VaultSaveOutcome.Ok)
+                    if (r.Outcome == VaultSaveOutcome.Guardado)
                     {
                         HideExternalChangeBanner();
                         // After a successful save of the same file, the in-memory emergency copy
@@ -731,7 +731,7 @@ namespace Syvanix.SecureKey.App
                             MemoryRecoveryBanner.IsVisible = false;
                         }
                     }
-                    ShowSaveBanner(r.Message, r.Outcome != VaultSaveOutcome.Ok);
+                    ShowSaveBanner(r.Message, r.Outcome != VaultSaveOutcome.Guardado);
                 }
             }
         }

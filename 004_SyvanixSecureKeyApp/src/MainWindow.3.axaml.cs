@@ -15,8 +15,6 @@ namespace Syvanix.SecureKey.App;
 
 public partial class MainWindow : Window
 {
-    public string? CustomTemplatesFilePath { get; set; }
-
     /// <summary>
     /// Rebuilds the dynamic field rows for a type while keeping what the user typed; values are
     /// taken from the old rows before they are cleared and then fed back by key.
@@ -93,7 +91,7 @@ public partial class MainWindow : Window
                         key,
                         key,
                         key,
-                        bProt ? EntryFieldKind.Secret : EntryFieldKind.Text,
+                        bProt ? EntryFieldKind.Protected : EntryFieldKind.Text,
                         bProt,
                         false,
                         false);
@@ -213,9 +211,9 @@ public partial class MainWindow : Window
         {
             var tb = new TextBox
             {
-                AcceptsReturn = ft.Kind == EntryFieldKind.Notes,
-                TextWrapping = ft.Kind == EntryFieldKind.Notes ? TextWrapping.Wrap : TextWrapping.NoWrap,
-                MinHeight = ft.Kind == EntryFieldKind.Notes ? 64 : 32
+                AcceptsReturn = ft.Kind == EntryFieldKind.Multiline,
+                TextWrapping = ft.Kind == EntryFieldKind.Multiline ? TextWrapping.Wrap : TextWrapping.NoWrap,
+                MinHeight = ft.Kind == EntryFieldKind.Multiline ? 64 : 32
             };
             if (dPreservedVisible.TryGetValue(ft.Key, out string? v))
             {
@@ -247,7 +245,7 @@ public partial class MainWindow : Window
 
         var ch = NewCustomKindCombo.SelectedItem as KindChoice;
         EntryFieldKind kind = ch?.Kind ?? EntryFieldKind.Text;
-        bool isProtected = kind == EntryFieldKind.Secret;
+        bool isProtected = kind == EntryFieldKind.Protected;
         // Key, name and label are all the trimmed text; only the Secret kind is protected.
         var ft = new EntryFieldTemplate(strKey, strKey, strKey, kind, isProtected, false, false);
         m_extraCustomTemplates.Add(ft);

@@ -156,7 +156,7 @@ namespace Syvanix.SecureKey.App
 			}
 			else if (res != null)
 			{
-				if (res.Outcome == VaultSaveOutcome.Ok)
+				if (res.Outcome == VaultSaveOutcome.Guardado)
 				{
 					HideExternalChangeBanner();
 					// Saving a copy does not clear the modified state of the open vault, which the
@@ -217,7 +217,7 @@ namespace Syvanix.SecureKey.App
 			}
 			else if (res != null)
 			{
-				if (res.Outcome == VaultSaveOutcome.Ok)
+				if (res.Outcome == VaultSaveOutcome.Guardado)
 				{
 					HideExternalChangeBanner();
 					string strMsg = "Base sobrescrita y guardada.";
@@ -230,7 +230,7 @@ namespace Syvanix.SecureKey.App
 					}
 					ShowSaveBanner(strMsg, false);
 				}
-				else if (res.Outcome == VaultSaveOutcome.ExternalChangeDetected)
+				else if (res.Outcome == VaultSaveOutcome.CambioExterno)
 				{
 					ShowExternalChangeBanner(res.Message);
 					ShowSaveBanner(res.Message, true);
@@ -392,7 +392,7 @@ namespace Syvanix.SecureKey.App
 				MemoryRecoveryErrorText.Text = "No se pudo guardar la copia: " + exErr.Message;
 				MemoryRecoveryErrorText.IsVisible = true;
 			}
-			else if (res != null && res.Outcome == VaultSaveOutcome.Ok)
+			else if (res != null && res.Outcome == VaultSaveOutcome.Guardado)
 			{
 				// The emergency buffer is released only after a successful save. On error it is
 				// kept, so the user can retry with another path.
@@ -560,7 +560,7 @@ namespace Syvanix.SecureKey.App
 				GroupEditPanel.IsVisible = false;
 				RefreshGroups(string.Empty, null);
 				ShowSaveBanner(
-					outc == VaultDeleteOutcome.RecycleBin
+					outc == VaultDeleteOutcome.Papelera
 						? "Grupo enviado a la Papelera."
 						: "Grupo eliminado definitivamente.",
 					false);
@@ -833,7 +833,7 @@ namespace Syvanix.SecureKey.App
 				m_entry = null;
 				RefreshGroups(null, null);
 				ShowSaveBanner(
-					outc == VaultDeleteOutcome.RecycleBin
+					outc == VaultDeleteOutcome.Papelera
 						? "Entrada enviada a la Papelera."
 						: "Entrada eliminada definitivamente.",
 					false);

@@ -224,12 +224,12 @@ namespace Syvanix.SecureKey.App
             {
                 HygieneStateText.Text = "✕ " + UiStrings.Format("hygiene.state.error", m_lang, simulatedError.Message);
                 HygieneStateText.Foreground = ResolveThemeBrush("Warn");
-                return new VaultHygieneReport { State = HygieneUiState.ErrorRetryable, ErrorMessage = simulatedError.Message };
+                return new VaultHygieneReport { State = HygieneUiState.ErrorRecoverable, ErrorMessage = simulatedError.Message };
             }
 
             HygieneStateText.Text = "◌ " + UiStrings.Get("hygiene.state.loading", m_lang);
 
-            List<VaultEntry> entries = m_session.GetEntries();
+            List<VaultEntry> entries = m_session.GetEntries(null, null);
             List<HygieneEntrySnapshot> snapshots = new List<HygieneEntrySnapshot>(entries.Count);
             for (int i = 0; i < entries.Count; i++)
             {
@@ -261,13 +261,13 @@ namespace Syvanix.SecureKey.App
                     HygieneStateText.Text = "✓ " + UiStrings.Format("hygiene.state.ideal", m_lang, report.Score);
                     HygieneStateText.Foreground = ResolveThemeBrush("Focus");
                     break;
-                case HygieneUiState.NeedsAttention:
+                case HygieneUiState.WarningEdge:
                     HygieneStateText.Text = "▲ " + UiStrings.Format("hygiene.state.edge", m_lang,
                         report.WeakPasswordCount, report.ReusedPasswordCount,
                         report.ExpiredEntryCount, report.ExpiringCertificateCount);
                     HygieneStateText.Foreground = ResolveThemeBrush("Warn");
                     break;
-                case HygieneUiState.ErrorRetryable:
+                case HygieneUiState.ErrorRecoverable:
                     HygieneStateText.Text = "✕ " + UiStrings.Format("hygiene.state.error", m_lang, report.ErrorMessage);
                     HygieneStateText.Foreground = ResolveThemeBrush("Warn");
                     break;
@@ -370,7 +370,7 @@ namespace Syvanix.SecureKey.App
             if (m_entry != null && String.Equals(m_entry.TypeId, "certificate", StringComparison.OrdinalIgnoreCase))
             {
                 f.Title = m_entry.Title;
-                ve = m_session.EditEntry(m_entry, f, null);
+                ve = m_session.EditEntry(m_entry, f, (byte[]?)null);
             }
             else
             {

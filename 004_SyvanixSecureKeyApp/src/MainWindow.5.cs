@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Shapes;
+using Avalonia;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -486,8 +486,8 @@ public partial class MainWindow
             if (!int.TryParse((GenLengthBox.Text ?? "20").Trim(), out iLen))
                 iLen = 20;
             var sets = PasswordCharSets.None;
-            if (GenLowerCheck.IsChecked == true) sets |= PasswordCharSets.LowerCase;
-            if (GenUpperCheck.IsChecked == true) sets |= PasswordCharSets.UpperCase;
+            if (GenLowerCheck.IsChecked == true) sets |= PasswordCharSets.Lower;
+            if (GenUpperCheck.IsChecked == true) sets |= PasswordCharSets.Upper;
             if (GenDigitsCheck.IsChecked == true) sets |= PasswordCharSets.Digits;
             if (GenSymbolsCheck.IsChecked == true) sets |= PasswordCharSets.Symbols;
             // MinPerSet = 1 asks for at least one character from each checked set. If no box is

@@ -407,7 +407,7 @@ public partial class MainWindow : Window
         {
             VaultSaveResult rSave = null;
             try { rSave = await RunSession(() => m_session.Save(null)); } catch (Exception) { }
-            if (rSave != null && rSave.Outcome == VaultSaveOutcome.Success)
+            if (rSave != null && rSave.Outcome == VaultSaveOutcome.Guardado)
             {
                 // A memory copy taken earlier for this same file is now superseded by a successful
                 // save, so it is wiped. A copy taken for a different vault is kept.
@@ -425,7 +425,7 @@ public partial class MainWindow : Window
         string strEmergPath = null;
         VaultSaveResult rEmerg = null;
         try { rEmerg = await RunSession(() => m_session.SaveEmergencyCopy(out strEmergPath)); } catch (Exception) { }
-        if (rEmerg != null && rEmerg.Outcome == VaultSaveOutcome.Success && !string.IsNullOrEmpty(strEmergPath))
+        if (rEmerg != null && rEmerg.Outcome == VaultSaveOutcome.Guardado && !string.IsNullOrEmpty(strEmergPath))
         {
             strMsg = "Bloqueo automático: no se pudo guardar en la base; copia de emergencia cifrada en «" +
                 Path.GetFileName(strEmergPath) + "».";

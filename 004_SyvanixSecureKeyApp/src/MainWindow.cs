@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     private VaultEntry? m_entry;
     private VaultEntry? m_editingEntry;
     private VaultGroup? m_editingGroup;
-    private GroupPanelMode m_groupPanelMode = GroupPanelMode.Edit;
+    private GroupPanelMode m_groupPanelMode = GroupPanelMode.Rename;
     private bool m_bPwLoadedOk;
     private bool m_bPwDirty;
     private bool m_bRevealed;
