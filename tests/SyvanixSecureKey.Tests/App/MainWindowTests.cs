@@ -65,4 +65,58 @@ public sealed class MainWindowTests
         WaitFor(() => Find<Control>(w, "VaultView").IsVisible);
         w.Close();
     }
+
+    private static MainWindow OpenNewVault(string settings)
+    {
+        string path = Path.Combine(Directory.CreateTempSubdirectory("skey-app-").FullName, "v.askey");
+        var w = new MainWindow { SettingsFilePath = settings };
+        w.ReloadUiSettings();
+        w.Show();
+        Find<TextBox>(w, "NewPathBox").Text = path;
+        Type(w, "NewPwBox", "app-pw");
+        Type(w, "NewPwConfirmBox", "app-pw");
+        Click(w, "CreateBtn");
+        WaitFor(() => Find<Control>(w, "VaultView").IsVisible);
+        return w;
+    }
+
+    private static List<string> Titles(Window w) => Find<ListBox>(w, "EntryList").Items.Cast<Syvanix.SecureKey.Core.VaultEntry>().Select(e => e.Title).ToList();
+
+    [AvaloniaFact]
+    public void AddSearchDeleteAndRestoreAnEntry()
+    {
+        MainWindow w = OpenNewVault(Path.GetTempFileName());
+        foreach (string title in new[] { "Mail", "Bank" })
+        {
+            Click(w, "NewEntryBtn");
+            Find<TextBox>(w, "EditTitleBox").Text = title;
+            Click(w, "SaveEntryFormBtn");
+        }
+        Find<TextBox>(w, "SearchBox").Text = "Ban";
+        WaitFor(() => Titles(w).SequenceEqual(new[] { "Bank" }));
+
+        Find<ListBox>(w, "EntryList").SelectedIndex = 0;
+        Click(w, "DeleteEntryBtn");
+        WaitFor(() => Titles(w).Count == 0);
+        Click(w, "TrashBtn");
+        Grid row = (Grid)Find<StackPanel>(w, "RecycleBinRows").Children.Single();
+        row.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(w, "CloseTrashBtn");
+        WaitFor(() => Titles(w).SequenceEqual(new[] { "Bank" }));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void LanguageToggleChangesTextsAndSurvivesRestart()
+    {
+        string settings = Path.GetTempFileName();
+        MainWindow w = OpenNewVault(settings);
+        Click(w, "LangToggleBtn");
+        Assert.Equal("Recycle bin", Find<Button>(w, "TrashBtn").Content);
+        w.Close();
+
+        MainWindow again = OpenNewVault(settings);
+        Assert.Equal("Recycle bin", Find<Button>(again, "TrashBtn").Content);
+        again.Close();
+    }
 }
