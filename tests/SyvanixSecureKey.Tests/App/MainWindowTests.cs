@@ -66,10 +66,10 @@ public sealed class MainWindowTests
         w.Close();
     }
 
-    private static MainWindow OpenNewVault(string settings)
+    private static MainWindow OpenNewVault(string dir, string vault = "v.askey")
     {
-        string path = Path.Combine(Directory.CreateTempSubdirectory("skey-app-").FullName, "v.askey");
-        var w = new MainWindow { SettingsFilePath = settings };
+        string path = Path.Combine(dir, vault);
+        var w = new MainWindow { SettingsFilePath = Path.Combine(dir, "settings.json"), CustomTemplatesFilePath = Path.Combine(dir, "templates.json") };
         w.ReloadUiSettings();
         w.Show();
         Find<TextBox>(w, "NewPathBox").Text = path;
@@ -83,17 +83,24 @@ public sealed class MainWindowTests
     private static List<string> Titles(Window w) => Find<ListBox>(w, "EntryList").Items.Cast<Syvanix.SecureKey.Core.VaultEntry>().Select(e => e.Title).ToList();
 
     [AvaloniaFact]
-    public void AddSearchDeleteAndRestoreAnEntry()
+    public void AddEditSearchDeleteAndRestoreAnEntry()
     {
-        MainWindow w = OpenNewVault(Path.GetTempFileName());
+        MainWindow w = OpenNewVault(Directory.CreateTempSubdirectory().FullName);
         foreach (string title in new[] { "Mail", "Bank" })
         {
             Click(w, "NewEntryBtn");
             Find<TextBox>(w, "EditTitleBox").Text = title;
             Click(w, "SaveEntryFormBtn");
         }
+        Find<ListBox>(w, "EntryList").SelectedItem = Find<ListBox>(w, "EntryList").Items.Cast<Syvanix.SecureKey.Core.VaultEntry>().Single(e => e.Title == "Mail");
+        Click(w, "EditEntryBtn");
+        Find<TextBox>(w, "EditTitleBox").Text = "Banking";
+        Click(w, "SaveEntryFormBtn");
+        Assert.Equal(new[] { "Bank", "Banking" }, Titles(w).Order());
         Find<TextBox>(w, "SearchBox").Text = "Ban";
-        WaitFor(() => Titles(w).SequenceEqual(new[] { "Bank" }));
+        WaitFor(() => Titles(w).Count == 2);
+        Find<TextBox>(w, "SearchBox").Text = "Banki";
+        WaitFor(() => Titles(w).SequenceEqual(new[] { "Banking" }));
 
         Find<ListBox>(w, "EntryList").SelectedIndex = 0;
         Click(w, "DeleteEntryBtn");
@@ -102,21 +109,84 @@ public sealed class MainWindowTests
         Grid row = (Grid)Find<StackPanel>(w, "RecycleBinRows").Children.Single();
         row.Children.OfType<Button>().Single().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Click(w, "CloseTrashBtn");
-        WaitFor(() => Titles(w).SequenceEqual(new[] { "Bank" }));
+        WaitFor(() => Titles(w).SequenceEqual(new[] { "Banking" }));
         w.Close();
     }
 
     [AvaloniaFact]
-    public void LanguageToggleChangesTextsAndSurvivesRestart()
+    public void LanguageThemeAndCustomTemplateSurviveRestart()
     {
-        string settings = Path.GetTempFileName();
+        string settings = Directory.CreateTempSubdirectory().FullName;
         MainWindow w = OpenNewVault(settings);
         Click(w, "LangToggleBtn");
         Assert.Equal("Recycle bin", Find<Button>(w, "TrashBtn").Content);
+        Click(w, "ThemeToggleBtn");
+        object? theme = Find<Button>(w, "ThemeToggleBtn").Content;
+        Click(w, "NewEntryBtn");
+        Find<TextBox>(w, "CustomTemplateNameBox").Text = "Locker";
+        Click(w, "SaveCustomTemplateBtn");
         w.Close();
 
-        MainWindow again = OpenNewVault(settings);
+        MainWindow again = OpenNewVault(settings, "w.askey");
         Assert.Equal("Recycle bin", Find<Button>(again, "TrashBtn").Content);
+        Assert.Equal(theme, Find<Button>(again, "ThemeToggleBtn").Content);
+        Click(again, "NewEntryBtn");
+        Assert.Contains(Find<ComboBox>(again, "EditTypeCombo").Items, t => t!.ToString()!.EndsWith(". Locker"));
         again.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task GeneratedPasswordHasChosenLengthAndItsCopyIsClearedAfterTheDelay()
+    {
+        MainWindow w = OpenNewVault(Directory.CreateTempSubdirectory().FullName);
+        w.ClipboardClearDelay = TimeSpan.FromMilliseconds(300);
+        Click(w, "NewEntryBtn");
+        Find<TextBox>(w, "EditTitleBox").Text = "Mail";
+        Find<TextBox>(w, "GenLengthBox").Text = "33";
+        Click(w, "GenApplyPwBtn");
+        byte[] pw = Find<SecretEditBox>(w, "EditPwBox").GetUtf8();
+        Assert.Equal(33, pw.Length);
+        Click(w, "SaveEntryFormBtn");
+        Find<ListBox>(w, "EntryList").SelectedIndex = 0;
+        Click(w, "CopyPwBtn");
+        Assert.Equal(System.Text.Encoding.UTF8.GetString(pw), await w.SecretClipboard.GetAsync());
+        await Task.Delay(1000);
+        Assert.True(string.IsNullOrEmpty(await w.SecretClipboard.GetAsync()));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void ChangedMasterKeyOpensTheVaultAndTheOldOneNoLonger()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        MainWindow w = OpenNewVault(dir);
+        Click(w, "ChangeKeyBtn");
+        Type(w, "CurrentMasterPwBox", "app-pw");
+        Type(w, "NewMasterPwBox", "new-pw");
+        Type(w, "ConfirmMasterPwBox", "other");
+        Click(w, "ConfirmChangeKeyBtn");
+        Assert.True(Find<Control>(w, "ChangeKeyErrorText").IsVisible);
+        Type(w, "CurrentMasterPwBox", "app-pw");
+        Type(w, "NewMasterPwBox", "new-pw");
+        Type(w, "ConfirmMasterPwBox", "new-pw");
+        Click(w, "ConfirmChangeKeyBtn");
+        WaitFor(() => !Find<Control>(w, "ChangeKeyPanel").IsVisible || Find<Control>(w, "ChangeKeyErrorText").IsVisible);
+        Assert.False(Find<Control>(w, "ChangeKeyErrorText").IsVisible);
+        if (Find<Control>(w, "PurgeConfirmPanel").IsVisible)
+        {
+            Click(w, "PurgeConfirmBtn");
+        }
+        w.Close();
+
+        foreach (var (pwd, opens) in new[] { ("app-pw", false), ("new-pw", true) })
+        {
+            var again = new MainWindow();
+            again.Show();
+            Find<TextBox>(again, "PathBox").Text = Path.Combine(dir, "v.askey");
+            Type(again, "PwBox", pwd);
+            Click(again, "UnlockBtn");
+            WaitFor(() => Find<Control>(again, opens ? "VaultView" : "ErrorText").IsVisible);
+            again.Close();
+        }
     }
 }
