@@ -22,6 +22,7 @@ public static class KdbxCleanRoomImporter
     private const string KdfAes4 = "7c02bb8279a74ac0927d114a00648238";
     private const string KdfArgon2d = "ef636ddf8c29444b91f7a9a403e30a0c";
     private const string KdfArgon2id = "9e298b1956db4773b23dfc3ec6f0a1e6";
+    private const string WrongKey = "Contraseña o fichero de clave incorrectos para el archivo KDBX.";
 
     public static AskeyDatabaseModel ImportFromFile(string path, CompositeSecretKey key)
     {
@@ -71,7 +72,7 @@ public static class KdbxCleanRoomImporter
             byte[] start = Field(header, 9);
             if (plain.Length < 32 || !CryptographicOperations.FixedTimeEquals(plain.AsSpan(0, 32), start))
             {
-                throw new InvalidVaultKeyException("Contraseña o fichero de clave incorrectos para el archivo KDBX.");
+                throw new InvalidVaultKeyException(WrongKey);
             }
             payload = ReadHashedBlocks(plain, 32);
         }
@@ -85,17 +86,14 @@ public static class KdbxCleanRoomImporter
             byte[] headerMac = HMACSHA256.HashData(BlockKey(ulong.MaxValue, hmacBase), file.AsSpan(0, headerLength));
             if (!CryptographicOperations.FixedTimeEquals(headerMac, file.AsSpan(headerLength + 32, 32)))
             {
-                throw new InvalidVaultKeyException("Contraseña o fichero de clave incorrectos para el archivo KDBX.");
+                throw new InvalidVaultKeyException(WrongKey);
             }
             byte[] encrypted = ReadHmacBlocks(file, headerLength + 64, hmacBase);
             payload = Decrypt(cipher, cipherKey, Field(header, 7), encrypted, false);
         }
         if (gzip)
         {
-            using var gz = new GZipStream(new MemoryStream(payload), CompressionMode.Decompress);
-            using var outMs = new MemoryStream();
-            gz.CopyTo(outMs);
-            payload = outMs.ToArray();
+            payload = Gunzip(payload);
         }
 
         var binaries = new List<byte[]>();
@@ -157,6 +155,14 @@ public static class KdbxCleanRoomImporter
     private static byte[] Field(Dictionary<byte, byte[]> fields, byte id)
     {
         return fields.TryGetValue(id, out byte[]? v) ? v : throw new InvalidDataException("Falta el campo " + id + " en la cabecera KDBX.");
+    }
+
+    private static byte[] Gunzip(byte[] data)
+    {
+        using var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
+        using var outMs = new MemoryStream();
+        gz.CopyTo(outMs);
+        return outMs.ToArray();
     }
 
     private static byte[] Concat(params byte[][] parts)
@@ -253,7 +259,7 @@ public static class KdbxCleanRoomImporter
         catch (CryptographicException ex) when (wrongKeyOnPadding)
         {
             // KDBX 3.1 has no header MAC: with a wrong key the padding check is the first to fail.
-            throw new InvalidVaultKeyException("Contraseña o fichero de clave incorrectos para el archivo KDBX.", ex);
+            throw new InvalidVaultKeyException(WrongKey, ex);
         }
     }
 
@@ -346,10 +352,7 @@ public static class KdbxCleanRoomImporter
             byte[] data = Convert.FromBase64String(bin.Value);
             if (IsTrue((string?)bin.Attribute("Compressed")))
             {
-                using var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
-                using var outMs = new MemoryStream();
-                gz.CopyTo(outMs);
-                data = outMs.ToArray();
+                data = Gunzip(data);
             }
             int id = (int?)bin.Attribute("ID") ?? binaries.Count;
             while (binaries.Count <= id)

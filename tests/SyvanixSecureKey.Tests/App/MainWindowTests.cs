@@ -39,29 +39,26 @@ public sealed class MainWindowTests
         Assert.True(done());
     }
 
+    private static void Unlock(Window w, string path, string pw)
+    {
+        Find<TextBox>(w, "PathBox").Text = path;
+        Type(w, "PwBox", pw);
+        Click(w, "UnlockBtn");
+    }
+
     [AvaloniaFact]
     public void CreateVaultThenWrongPasswordShowsErrorAndRightOneOpens()
     {
-        string path = Path.Combine(Directory.CreateTempSubdirectory("skey-app-").FullName, "v.askey");
-        var creator = new MainWindow();
-        creator.Show();
-        Find<TextBox>(creator, "NewPathBox").Text = path;
-        Type(creator, "NewPwBox", "app-pw");
-        Type(creator, "NewPwConfirmBox", "app-pw");
-        Click(creator, "CreateBtn");
-        WaitFor(() => Find<Control>(creator, "VaultView").IsVisible);
-        creator.Close();
+        string dir = Directory.CreateTempSubdirectory("skey-app-").FullName;
+        OpenNewVault(dir).Close();
 
         var w = new MainWindow();
         w.Show();
-        Find<TextBox>(w, "PathBox").Text = path;
-        Type(w, "PwBox", "wrong");
-        Click(w, "UnlockBtn");
+        Unlock(w, Path.Combine(dir, "v.askey"), "wrong");
         WaitFor(() => Find<Control>(w, "ErrorText").IsVisible);
         Assert.False(Find<Control>(w, "VaultView").IsVisible);
 
-        Type(w, "PwBox", "app-pw");
-        Click(w, "UnlockBtn");
+        Unlock(w, Path.Combine(dir, "v.askey"), "app-pw");
         WaitFor(() => Find<Control>(w, "VaultView").IsVisible);
         w.Close();
     }
@@ -172,19 +169,13 @@ public sealed class MainWindowTests
         Click(w, "ConfirmChangeKeyBtn");
         WaitFor(() => !Find<Control>(w, "ChangeKeyPanel").IsVisible || Find<Control>(w, "ChangeKeyErrorText").IsVisible);
         Assert.False(Find<Control>(w, "ChangeKeyErrorText").IsVisible);
-        if (Find<Control>(w, "PurgeConfirmPanel").IsVisible)
-        {
-            Click(w, "PurgeConfirmBtn");
-        }
         w.Close();
 
         foreach (var (pwd, opens) in new[] { ("app-pw", false), ("new-pw", true) })
         {
             var again = new MainWindow();
             again.Show();
-            Find<TextBox>(again, "PathBox").Text = Path.Combine(dir, "v.askey");
-            Type(again, "PwBox", pwd);
-            Click(again, "UnlockBtn");
+            Unlock(again, Path.Combine(dir, "v.askey"), pwd);
             WaitFor(() => Find<Control>(again, opens ? "VaultView" : "ErrorText").IsVisible);
             again.Close();
         }
