@@ -70,7 +70,7 @@ public static class Program
                 var passwordBytes = Encoding.UTF8.GetBytes(passwordText);
                 try
                 {
-                    var open = session.Open(options.VaultPath, passwordBytes, null);
+                    var open = session.TryOpen(options.VaultPath, passwordBytes, null);
                     if (!open.Opened)
                     {
                         var detail = open.Error != null ? open.Error.Message : string.Join("; ", open.Notices);
