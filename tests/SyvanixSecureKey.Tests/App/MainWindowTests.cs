@@ -63,6 +63,18 @@ public sealed class MainWindowTests
         w.Close();
     }
 
+    [AvaloniaFact]
+    public void AboutShowsTheNoticeThenTheThirdPartyNotices()
+    {
+        var w = new MainWindow();
+        w.Show();
+        Click(w, "UnlockAboutBtn");
+        Assert.Contains("SYVANIX Global Intelligence", Find<TextBox>(w, "AboutNoticesBox").Text);
+        Click(w, "AboutLoadThirdPartyBtn");
+        Assert.Contains("BouncyCastle.Cryptography", Find<TextBox>(w, "AboutNoticesBox").Text);
+        w.Close();
+    }
+
     private static MainWindow OpenNewVault(string dir, string vault = "v.askey")
     {
         string path = Path.Combine(dir, vault);
