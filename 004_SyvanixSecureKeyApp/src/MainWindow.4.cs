@@ -471,10 +471,10 @@ namespace Syvanix.SecureKey.App
             HashSet<string> inDef = new HashSet<string>(StringComparer.Ordinal);
             foreach (EntryFieldTemplate tpl in def.Fields)
             {
+                inDef.Add(tpl.Key);
                 // Standard fields and the TOTP secret are skipped here, since they have their own
                 // dedicated display.
                 if (tpl.IsStandardField || tpl.Kind == EntryFieldKind.TotpSecret) continue;
-                inDef.Add(tpl.Key);
                 string label = tpl.GetLabel(m_lang);
                 // A field is treated as protected if either the template or the stored entry marks
                 // it so.

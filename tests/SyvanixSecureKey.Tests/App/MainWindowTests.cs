@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Syvanix.SecureKey.App;
 using Xunit;
@@ -161,6 +162,21 @@ public sealed class MainWindowTests
         Assert.Equal(System.Text.Encoding.UTF8.GetString(pw), await w.SecretClipboard.GetAsync());
         await Task.Delay(1000);
         Assert.True(string.IsNullOrEmpty(await w.SecretClipboard.GetAsync()));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void TotpSecretIsShownOnceInItsOwnDisplay()
+    {
+        MainWindow w = OpenNewVault(Directory.CreateTempSubdirectory().FullName);
+        Click(w, "NewEntryBtn");
+        Find<TextBox>(w, "EditTitleBox").Text = "Mail";
+        Find<StackPanel>(w, "EditDynamicFieldsPanel").GetLogicalDescendants().OfType<SecretEditBox>().Single()
+            .RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = "JBSWY3DPEHPK3PXP" });
+        Click(w, "SaveEntryFormBtn");
+        Find<ListBox>(w, "EntryList").SelectedIndex = 0;
+        Assert.Matches("^[0-9]{6}$", Find<TextBlock>(w, "DTotpCodeText").Text);
+        Assert.Empty(Find<StackPanel>(w, "DCustomFieldsList").Children);
         w.Close();
     }
 
