@@ -231,6 +231,7 @@ public partial class MainWindow : Window
             // session's state even after a failure.
             DbProtection.Text = m_session.Protection;
             UpdateUiState();
+            ShowSaveBanner(string.Empty);
             if (exErr != null)
             {
                 ChangeKeyErrorText.Text = "No se pudo cambiar la clave: " + exErr.Message;

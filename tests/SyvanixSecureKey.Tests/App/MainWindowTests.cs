@@ -191,6 +191,12 @@ public sealed class MainWindowTests
         Type(w, "ConfirmMasterPwBox", "other");
         Click(w, "ConfirmChangeKeyBtn");
         Assert.True(Find<Control>(w, "ChangeKeyErrorText").IsVisible);
+        Type(w, "CurrentMasterPwBox", "bad");
+        Type(w, "NewMasterPwBox", "new-pw");
+        Type(w, "ConfirmMasterPwBox", "new-pw");
+        Click(w, "ConfirmChangeKeyBtn");
+        WaitFor(() => Find<Control>(w, "ChangeKeyErrorText").IsVisible);
+        Assert.False(Find<Control>(w, "SaveBanner").IsVisible);
         Type(w, "CurrentMasterPwBox", "app-pw");
         Type(w, "NewMasterPwBox", "new-pw");
         Type(w, "ConfirmMasterPwBox", "new-pw");
