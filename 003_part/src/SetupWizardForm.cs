@@ -548,6 +548,8 @@ internal sealed class SetupWizardForm : Form
                     BeginInvoke(new Action(() => { _bar.Value = pct; _lblPct.Text = pct + " %"; _lblStatus.Text = msg; }));
                 };
 
+                // The chosen folder goes into the recorded uninstall commands.
+                SetupEngine.CustomInstallDir = targetDir;
                 if (install) SetupEngine.RunInstall(targetDir, mcp, pki, shortcuts, log);
                 else SetupEngine.RunUninstall(targetDir, log);
 
