@@ -19,9 +19,11 @@ public sealed class MainWindowTests
 
     private static T Find<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
 
-    private static void Type(Window w, string box, string text)
+    private static void Type(Window w, string box, string text) => Type(Find<Control>(w, box), text);
+
+    private static void Type(Control box, string text)
     {
-        Find<Control>(w, box).RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = text });
+        box.RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = text });
     }
 
     private static void Click(Window w, string button)
@@ -171,8 +173,7 @@ public sealed class MainWindowTests
         MainWindow w = OpenNewVault(Directory.CreateTempSubdirectory().FullName);
         Click(w, "NewEntryBtn");
         Find<TextBox>(w, "EditTitleBox").Text = "Mail";
-        Find<StackPanel>(w, "EditDynamicFieldsPanel").GetLogicalDescendants().OfType<SecretEditBox>().Single()
-            .RaiseEvent(new TextInputEventArgs { RoutedEvent = InputElement.TextInputEvent, Text = "JBSWY3DPEHPK3PXP" });
+        Type(Find<StackPanel>(w, "EditDynamicFieldsPanel").GetLogicalDescendants().OfType<SecretEditBox>().Single(), "JBSWY3DPEHPK3PXP");
         Click(w, "SaveEntryFormBtn");
         Find<ListBox>(w, "EntryList").SelectedIndex = 0;
         Assert.Matches("^[0-9]{6}$", Find<TextBlock>(w, "DTotpCodeText").Text);
