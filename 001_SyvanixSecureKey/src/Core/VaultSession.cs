@@ -234,11 +234,12 @@ public sealed class VaultSession
                 // shown, but the duplicate case still adds a notice.
                 if (model.HasDuplicateUuids)
                 {
+                    const string duplicateNotice = "La bóveda contiene identificadores UUID duplicados y se abre en solo lectura.";
                     if (m_readOnlyReason == null)
                     {
-                        m_readOnlyReason = "La bóveda contiene identificadores UUID duplicados y se abre en solo lectura.";
+                        m_readOnlyReason = duplicateNotice;
                     }
-                    result.Notices.Add(m_readOnlyReason);
+                    result.Notices.Add(duplicateNotice);
                 }
                 result.Opened = true;
                 result.ReadOnly = IsReadOnly;
@@ -1150,8 +1151,9 @@ public sealed class VaultSession
         // un grupo sale de su padre; si acaba dentro de la papelera no se vuelve a mover.
         GroupNode? recycle = EnsureOrGetRecycleBin(out bool callerInBin, node.Parent);
         node.Parent?.Children.Remove(node);
-        // Deleting the bin group itself is always permanent, never a move into itself.
-        if (m_db.RecycleBinEnabled && !callerInBin && recycle != null && !ReferenceEquals(node, recycle))
+        // Deleting the bin group itself, or a group that holds it, is always permanent, never a
+        // move into itself.
+        if (m_db.RecycleBinEnabled && !callerInBin && recycle != null && !recycle.IsContainedIn(node))
         {
             recycle.AddGroup(node);
             MarkDirty();
@@ -1650,9 +1652,10 @@ public sealed class VaultSession
 
     /// <summary>
     /// Takes the ".lock" file next to the vault. If the file names a process ID that is still
-    /// running, the vault is opened read-only and the foreign lock is recorded for TakeControl. A
-    /// lock with no parseable PID, a dead PID or unreadable content is treated as stale and
-    /// overwritten. If writing the lock fails, the vault is also opened read-only.
+    /// running, or comes from another machine, the vault is opened read-only and the foreign lock
+    /// is recorded for TakeControl. A lock with no parseable PID, a dead local PID or unreadable
+    /// content is treated as stale and overwritten. If writing the lock fails, the vault is also
+    /// opened read-only.
     /// </summary>
     private void AcquireSessionLockOrReadOnly(string fullPath, VaultOpenResult result)
     {
@@ -1660,9 +1663,10 @@ public sealed class VaultSession
         if (File.Exists(lockPath))
         {
             VaultSessionLockInfo? existing = ReadLockFile(lockPath);
-            // A PID alone identifies the owner only on the same machine. The machine name stored
-            // in the lock is not compared here.
-            if (existing != null && existing.Pid.HasValue && IsPidAlive(existing.Pid.Value))
+            // A PID alone identifies the owner only on the same machine, so a lock written on
+            // another machine is taken as live.
+            if (existing != null && existing.Pid.HasValue
+                && (!string.Equals(existing.Machine, Environment.MachineName, StringComparison.OrdinalIgnoreCase) || IsPidAlive(existing.Pid.Value)))
             {
                 m_foreignLock = existing;
                 m_readOnlyReason = "Abierta por otra sesión (" + existing.OwnerDisplay + ").";

@@ -122,7 +122,7 @@ public static class CertificateInspector
                 var jsonText = Encoding.UTF8.GetString(rawBytes);
                 // Only the bundle's inspection is returned; its attachment bytes and fallback
                 // metadata are discarded on this path.
-                return ParseAinCertVaultBundle(jsonText, optionalPassword).Inspection;
+                return ParseAinCertVaultBundle(jsonText, optionalPassword, reference).Inspection;
             }
             catch (Exception ex)
             {
@@ -340,7 +340,7 @@ public static class CertificateInspector
     /// <summary>
     /// Reads a vault bundle JSON document whose schema starts with <c>aincert-vault-bundle</c>.
     /// </summary>
-    public static AinCertBundleImport ParseAinCertVaultBundle(string json, ReadOnlySpan<char> optionalPfxPassword = default)
+    public static AinCertBundleImport ParseAinCertVaultBundle(string json, ReadOnlySpan<char> optionalPfxPassword = default, DateTimeOffset? referenceUtc = null)
     {
         if (string.IsNullOrWhiteSpace(json))
         {
@@ -389,7 +389,7 @@ public static class CertificateInspector
             // With a password the PFX is opened; without one the plain certificate is inspected,
             // and only when neither is usable are the bundle's own metadata values trusted as is.
             inspection = !optionalPfxPassword.IsEmpty
-                ? InspectBytes(pfxBytes, optionalPfxPassword)
+                ? InspectBytes(pfxBytes, optionalPfxPassword, referenceUtc)
                 : cerBytes.Length == 0
                     ? new CertInspectionResult
                     {
@@ -401,19 +401,19 @@ public static class CertificateInspector
                         SerialHex = GetStringCI(root, "SerialNumberHex") ?? string.Empty,
                         Sha256Thumbprint = GetStringCI(root, "Sha256Thumbprint") ?? string.Empty,
                     }
-                    : InspectBytes(cerBytes);
+                    : InspectBytes(cerBytes, default, referenceUtc);
         }
         else if (cerBytes.Length > 0)
         {
             attachment = cerBytes;
-            inspection = InspectBytes(cerBytes);
+            inspection = InspectBytes(cerBytes, default, referenceUtc);
         }
         else if (!string.IsNullOrWhiteSpace(chainPem))
         {
             attachment = Encoding.UTF8.GetBytes(chainPem);
             // The chain PEM is inspected through InspectBytes, so only its first certificate is
             // described.
-            inspection = InspectBytes(attachment);
+            inspection = InspectBytes(attachment, default, referenceUtc);
         }
         else
         {

@@ -163,6 +163,11 @@ public sealed class VaultSessionTests : IDisposable
         Assert.Equal(1, s.EmptyRecycleBin());
         Assert.Empty(s.GetRecycleBinEntries());
         Assert.Empty(s.GetEntries(null, null));
+
+        VaultGroup holder = s.CreateGroup(null, "Holder");
+        s.MoveGroup(s.GetGroups().First(g => g.Name == "Papelera"), holder);
+        Assert.Equal(VaultDeleteOutcome.Definitivo, s.DeleteGroup(holder));
+        Assert.DoesNotContain(s.GetGroups(), g => g.Name == "Holder");
     }
 
     [Fact]

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Syvanix.SecureKey.Shared;
 using Xunit;
@@ -74,6 +76,17 @@ public sealed class SharedTests
         Assert.All(words, w => Assert.Matches("^[a-z]+$", w));
         Assert.Equal(PasswordGenError.SeparatorInvalid,
             Assert.Throws<PasswordGenException>(() => PasswordGenerator.GeneratePassphrase(new PassphraseGenOptions { Separator = "x" })).Error);
+    }
+
+    [Fact]
+    public void BundleJsonIsJudgedAtTheReferenceTime()
+    {
+        using ECDsa key = ECDsa.Create();
+        var notAfter = new DateTimeOffset(2030, 1, 31, 0, 0, 0, TimeSpan.Zero);
+        using X509Certificate2 cert = new CertificateRequest("CN=Test", key, HashAlgorithmName.SHA256).CreateSelfSigned(notAfter.AddYears(-1), notAfter);
+        string json = $"{{\"Schema\":\"aincert-vault-bundle-v1\",\"CertificateCerBase64\":\"{Convert.ToBase64String(cert.RawData)}\"}}";
+        CertInspectionResult r = CertificateInspector.InspectBytes(Encoding.UTF8.GetBytes(json), default, notAfter.AddDays(-10));
+        Assert.Equal((10, CertExpiryState.ExpiringSoon), (r.DaysRemaining, r.ExpiryState));
     }
 
     [Fact]
