@@ -142,7 +142,9 @@ internal sealed class SetupWizardForm : Form
         var btnMin = MakeCaptionBtn("—", new Point(706, 9));
         btnMin.Click += (s, e) => { WindowState = FormWindowState.Minimized; };
         var btnClose = MakeCaptionBtn("X", new Point(740, 9));
-        btnClose.Click += (s, e) => { Close(); };
+        // Like Cancel, the close button does nothing while the worker runs, so the worker never
+        // marshals to a disposed form.
+        btnClose.Click += (s, e) => { if (_btnCancel.Enabled || _completed) Close(); };
         hdr.Controls.Add(btnMin);
         hdr.Controls.Add(btnClose);
         Controls.Add(hdr);
