@@ -268,11 +268,29 @@ public partial class MainWindow : Window
                 return;
             }
             // pr may be null here, so the notice and the failure flag both handle the null case.
-            VaultPurgeResult? pr = await RunSession(() =>
-                m_session.ExecuteConfirmedPurge(new string[0], true));
-            ShowSaveBanner(
-                "Clave maestra cambiada. " + (pr == null ? string.Empty : pr.R10Notice),
-                pr != null && pr.FailedPaths.Count > 0);
+            // As in PurgeConfirm_Click, the busy counter blocks other saves meanwhile and a failure
+            // is shown rather than thrown.
+            VaultPurgeResult? pr = null;
+            m_nSavesInFlight++;
+            UpdateUiState();
+            try
+            {
+                pr = await RunSession(() =>
+                    m_session.ExecuteConfirmedPurge(new string[0], true));
+            }
+            catch (Exception ex)
+            {
+                exErr = ex;
+            }
+            finally
+            {
+                m_nSavesInFlight--;
+            }
+            UpdateUiState();
+            ShowSaveBanner(exErr != null
+                ? "No se pudo completar la purga: " + exErr.Message
+                : "Clave maestra cambiada. " + (pr == null ? string.Empty : pr.R10Notice),
+                exErr != null || (pr != null && pr.FailedPaths.Count > 0));
         }
         finally
         {

@@ -218,6 +218,9 @@ public partial class MainWindow : Window
             if (dPreservedVisible.TryGetValue(ft.Key, out string? v))
             {
                 tb.Text = v;
+                // As for secrets, a carried-over value that differs from what is stored stays
+                // Dirty.
+                df.Dirty = veSource == null || v != veSource.ReadCustomVisibleField(ft.Key);
             }
             else if (veSource != null)
             {
@@ -443,6 +446,13 @@ public partial class MainWindow : Window
         }
 
         if ((EditExpiresCheck.IsChecked ?? false) != m_editingEntry.Expires)
+        {
+            return true;
+        }
+
+        // The date is compared as the editor shows it, so changing only the day counts too.
+        if (m_editingEntry.Expires && !string.Equals((EditExpiryBox.Text ?? string.Empty).Trim(),
+                m_editingEntry.ExpiryTimeUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), StringComparison.Ordinal))
         {
             return true;
         }

@@ -35,7 +35,7 @@ public partial class MainWindow
         if (hasExpiry)
         {
             DExpiryText.Text = UiStrings.Get("detail.expiry", m_lang) + ": " +
-                               ve.ExpiryTimeUtc.ToLocalTime().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                               ve.ExpiryTimeUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         }
         DMetaPanel.IsVisible = hasTags || hasExpiry;
     }
@@ -568,8 +568,8 @@ public partial class MainWindow
                 ? string.Join(", ", veEdit.Tags)
                 : string.Empty;
             EditExpiresCheck.IsChecked = veEdit.Expires;
-            // The expiry date is formatted from the UTC value here, while the detail view converts
-            // to local time, so the two dates can differ by a day near midnight.
+            // The expiry date is formatted from the UTC value, as the detail view shows it and as
+            // saving reads it back.
             EditExpiryBox.Text = veEdit.Expires
                 ? veEdit.ExpiryTimeUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
                 : string.Empty;

@@ -168,6 +168,41 @@ public sealed class MainWindowTests
     }
 
     [AvaloniaFact]
+    public void LockingAfterAnEditAsksToSaveEvenAfterARebuildOrWithOnlyANewDate()
+    {
+        MainWindow w = OpenNewVault(Directory.CreateTempSubdirectory().FullName);
+        Click(w, "NewEntryBtn");
+        Find<TextBox>(w, "EditTitleBox").Text = "Mail";
+        Find<TextBox>(w, "NewCustomKeyBox").Text = "Room";
+        Click(w, "AddCustomFieldBtn");
+        Find<CheckBox>(w, "EditExpiresCheck").IsChecked = true;
+        Find<TextBox>(w, "EditExpiryBox").Text = "2030-01-02";
+        Click(w, "SaveEntryFormBtn");
+        Click(w, "SaveVaultBtn");
+        WaitFor(() => !Find<Control>(w, "UnsavedBadge").IsVisible);
+        foreach (Action edit in new Action[]
+        {
+            () =>
+            {
+                Find<StackPanel>(w, "EditDynamicFieldsPanel").GetLogicalDescendants().OfType<TextBox>().Single().Text = "12";
+                Find<TextBox>(w, "NewCustomKeyBox").Text = "Desk";
+                Click(w, "AddCustomFieldBtn");
+            },
+            () => Find<TextBox>(w, "EditExpiryBox").Text = "2030-02-03",
+        })
+        {
+            Find<ListBox>(w, "EntryList").SelectedIndex = 0;
+            Click(w, "EditEntryBtn");
+            edit();
+            Click(w, "LockBtn");
+            Assert.True(Find<Control>(w, "UnsavedClosePanel").IsVisible);
+            Click(w, "UnsavedCancelBtn");
+            Click(w, "CancelEntryFormBtn");
+        }
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public void TotpSecretIsShownOnceInItsOwnDisplay()
     {
         MainWindow w = OpenNewVault(Directory.CreateTempSubdirectory().FullName);
