@@ -220,7 +220,7 @@ public partial class MainWindow : Window
                 tb.Text = v;
                 // As for secrets, a carried-over value that differs from what is stored stays
                 // Dirty.
-                df.Dirty = veSource == null || v != veSource.ReadCustomVisibleField(ft.Key);
+                df.Dirty = v != veSource?.ReadCustomVisibleField(ft.Key);
             }
             else if (veSource != null)
             {
