@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // ==================== Purga R10 tras cambio de clave ====================
+    // ==================== Purga tras cambio de clave ====================
 
     private void ShowPurgeConfirmation(IList<VaultPurgeCandidate> lCandidates)
     {
@@ -573,7 +573,7 @@ public partial class MainWindow : Window
         // After the palette changes, the labels are rebuilt because the theme button names the
         // current theme.
         ThemePalette.Apply(Application.Current, this, m_theme);
-        RefreshToolbarV2Labels();
+        RefreshToolbarLabels();
     }
 
     private void ThemeToggle_Click(object? sender, RoutedEventArgs e)
@@ -581,7 +581,7 @@ public partial class MainWindow : Window
         SetTheme(ThemePalette.NextThemeId(m_theme));
     }
 
-    private void RefreshToolbarV2Labels()
+    private void RefreshToolbarLabels()
     {
         string strThemeName = UiStrings.Get("theme." + m_theme, m_lang);
         ThemeToggleBtn.Content = UiStrings.Format("toolbar.theme", m_lang, strThemeName);
@@ -690,7 +690,7 @@ public partial class MainWindow : Window
         // The sort labels depend on the language, so the combo is rebuilt here. PopulateSortCombo
         // keeps the current choice.
         PopulateSortCombo();
-        RefreshToolbarV2Labels();
+        RefreshToolbarLabels();
     }
 
     private void PopulateCustomKindCombo()

@@ -21,7 +21,7 @@ namespace Syvanix.SecureKey.App
 {
 	public partial class MainWindow : Window
 	{
-		#region External change (Iteración 5)
+		#region External change
 
 		/// <summary>
 		/// Sugiere una ruta junto a la del fichero actual añadiendo "-copia-" y la fecha antes de la extensión.
@@ -297,7 +297,7 @@ namespace Syvanix.SecureKey.App
 
 		#endregion
 
-		#region Unsaved-changes close prompt (Iteración 3)
+		#region Unsaved-changes close prompt
 
 		void UnsavedCancel_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
 		{
@@ -409,7 +409,7 @@ namespace Syvanix.SecureKey.App
 
 		#endregion
 
-		#region Group editing (Iteración 6)
+		#region Group editing
 
 		/// <summary>
 		/// Abre el panel de edición de grupo en el modo indicado; el campo de
@@ -574,7 +574,7 @@ namespace Syvanix.SecureKey.App
 
 		#endregion
 
-		#region Entry editing (Iteración 6)
+		#region Entry editing
 
 		void OnEditPwChanged(object sender, EventArgs e)
 		{

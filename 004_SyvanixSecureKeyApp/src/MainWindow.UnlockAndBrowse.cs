@@ -167,10 +167,10 @@ namespace Syvanix.SecureKey.App
             }
             // Un aviso pendiente del guardado previo se muestra en la pantalla
             // de bóveda con prioridad sobre los avisos de la apertura.
-            if (!string.IsNullOrEmpty(m_strD10ExtremeWarning))
+            if (!string.IsNullOrEmpty(m_strExtremeLockWarning))
             {
-                ShowSaveBanner(m_strD10ExtremeWarning!, fError: true);
-                m_strD10ExtremeWarning = null;
+                ShowSaveBanner(m_strExtremeLockWarning!, fError: true);
+                m_strExtremeLockWarning = null;
             }
             else if (rOpen?.Notices.Count > 0)
             {

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     private string m_lang = "es";
     private string m_theme = "dark";
 
-    // Entradas personalizadas (K): plantillas propias para el panel plegable «Nueva entrada».
+    // Entradas personalizadas: plantillas propias para el panel plegable «Nueva entrada».
     private List<CustomEntryTemplate> m_customTemplates = new List<CustomEntryTemplate>();
     private readonly List<DynamicEditField> m_dynamicEditFields = new List<DynamicEditField>();
     // Plantillas personalizadas añadidas durante la edición actual (aún no confirmadas).
@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         };
     }
 
-    /// <summary>Carpeta de respaldo del modo emergencia (D10). Se configura desde la capa de presentación.</summary>
+    /// <summary>Carpeta de respaldo del modo emergencia. Se configura desde la capa de presentación.</summary>
     public string EmergencyRecoveryDirectory
     {
         get => m_session.EmergencyRecoveryDirectory;
@@ -105,11 +105,11 @@ public partial class MainWindow : Window
     /// <summary>True si hay un guardado de la UI en curso.</summary>
     public bool IsUiSaving => m_nSavesInFlight > 0;
 
-    /// <summary>Seam de inyección del selector «abrir» (Paso-2.3.5). Si es null (producción),
+    /// <summary>Seam de inyección del selector «abrir». Si es null (producción),
     /// `PickFileAsync` usa el selector nativo real.</summary>
     public Func<string, string, string[], Task<string>> FileOpenPickerOverrideAsync { get; set; }
 
-    /// <summary>Seam de inyección del selector «guardar» (Paso-2.3.5). Mismo alcance que
+    /// <summary>Seam de inyección del selector «guardar». Mismo alcance que
     /// FileOpenPickerOverrideAsync.</summary>
     public Func<string, string, string, string[], Task<string>> FileSavePickerOverrideAsync { get; set; }
 
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             return false;
         }
 
-        // Guardado D10 o persistencia a disco en curso: cierre pendiente hasta que termine.
+        // Guardado de emergencia o persistencia a disco en curso: cierre pendiente hasta que termine.
         if (IsBusySaving || !m_tSession.IsCompleted)
         {
             // This waits for the queued session work, then checks again for unsaved changes before
@@ -157,7 +157,7 @@ public partial class MainWindow : Window
         }
 
         // El aviso de borradores/modificaciones pendientes solo procede con ventana usable.
-        // Tras bloquear, la sesión puede seguir abierta un instante (D1: solo en background);
+        // Tras bloquear, la sesión puede seguir abierta un instante (solo en background);
         // esta condición evita el aviso obsoleto y permite que la X cierre directamente.
         if (m_session.IsOpen && VaultView.IsVisible)
         {
@@ -236,7 +236,7 @@ public partial class MainWindow : Window
         PathBox.Text = strPath ?? string.Empty;
     }
     public bool IsSessionOpen => m_session.IsOpen;
-    /// <summary>Bloqueo automático por inactividad (por defecto 10 min — D1).</summary>
+    /// <summary>Bloqueo automático por inactividad (por defecto 10 min).</summary>
     public TimeSpan IdleLockDelay { get => m_tsIdle; set
     {
         m_tsIdle = value;
@@ -246,15 +246,15 @@ public partial class MainWindow : Window
         double seconds = Math.Max(0.1, Math.Min(5, value.TotalSeconds / 4));
         m_tmIdle.Interval = TimeSpan.FromSeconds(seconds);
     } }
-    /// <summary>Vaciado automático del portapapeles (por defecto 12 s — D2).</summary>
+    /// <summary>Vaciado automático del portapapeles (por defecto 12 s).</summary>
     public TimeSpan ClipboardClearDelay { get => m_tmClip.Interval; set => m_tmClip.Interval = value; }
-    /// <summary>Portapapeles usado para copias sensibles (T15). En Windows, con HWND disponible, se usa el
+    /// <summary>Portapapeles usado para copias sensibles. En Windows, con HWND disponible, se usa el
     /// portapapeles Win32 seguro; si no, un portapapeles de texto en claro. El seam es settable.</summary>
     public ISecretClipboard SecretClipboard
     {
         get
         {
-            // PlainSecretClipboard puede ser resoluble después de que exista un HWND (L1).
+            // PlainSecretClipboard puede ser resoluble después de que exista un HWND.
             if (m_clip is null or PlainSecretClipboard)
             {
                 if (OperatingSystem.IsWindows())
@@ -456,13 +456,13 @@ public partial class MainWindow : Window
         // Caso extremo: no se pudo guardar ni en disco ni en memoria. Se bloquea de todos modos
         // (la sesión queda cerrada y la clave, a cero) y se conserva el aviso crítico.
         string strExtreme = "AVISO CRÍTICO (D10): bloqueo automático forzado sin poder guardar ni en disco ni en memoria; los cambios sin guardar no se pudieron conservar.";
-        m_strD10ExtremeWarning = strExtreme;
+        m_strExtremeLockWarning = strExtreme;
         await LockVaultCore(strExtreme);
         }
         finally { m_bAutoLockRunning = false; }
     }
 
-    /// <summary>Borrador pendiente de confirmar que afecta al cierre o bloqueo (Paso-2.3.2.5.5).</summary>
+    /// <summary>Borrador pendiente de confirmar que afecta al cierre o bloqueo.</summary>
     private bool HasPendingEditorInput()
     {
         if (!m_session.IsOpen || !VaultView.IsVisible) { return false; }
@@ -642,7 +642,7 @@ public partial class MainWindow : Window
     private async void RequestManualLeave(PendingLeaveAction action)
     {
         // Bloqueo manual (botón, Ctrl+L): si hay borrador o campos sin confirmar,
-        // primero la pregunta de guardar (Paso-2.3.2.5.5); con su "No" el bloqueo continúa sin guardar.
+        // primero la pregunta de guardar; con su "No" el bloqueo continúa sin guardar.
         if (action == PendingLeaveAction.Lock && !IsBusySaving && m_session.IsOpen && VaultView.IsVisible &&
             (m_session.IsModified || HasPendingEditorInput()))
         {
@@ -756,7 +756,7 @@ public partial class MainWindow : Window
 
     private async Task<string> PickFileAsync(string strTitle, string strTypeName, string[] vPatterns)
     {
-        // Seam de Paso-2.3.5: si el test ha inyectado un selector (override), se usa en vez del nativo;
+        // Seam de pruebas: si el test ha inyectado un selector (override), se usa en vez del nativo;
         // la firma conserva (title, typeName, patterns...) para que el código de producción no varíe.
         if (FileOpenPickerOverrideAsync != null) { return await FileOpenPickerOverrideAsync(strTitle, strTypeName, vPatterns); }
 
@@ -773,7 +773,7 @@ public partial class MainWindow : Window
 
     private async Task<string> PickSaveFileAsync(string strTitle, string strSuggestedFileName, string strDefaultExtension, string strTypeName, string[] vPatterns, bool bShowOverwritePrompt = false)
     {
-        // Seam de Paso-2.3.5: ídem que PickFileAsync con el selector de guardar.
+        // Seam de pruebas: ídem que PickFileAsync con el selector de guardar.
         if (FileSavePickerOverrideAsync != null) { return await FileSavePickerOverrideAsync(strTitle, strSuggestedFileName, strDefaultExtension, vPatterns); }
 
         // This returns null under the same conditions as PickFileAsync. A type filter is added

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     private bool m_bAutoLockRunning; // guard against concurrent AutoLock invocations
     private byte[]? m_pbMemoryEmergency;
     private string? m_strMemoryEmergencyDbPath;
-    private string? m_strD10ExtremeWarning;
+    private string? m_strExtremeLockWarning;
     private TotpKey? m_activeTotpKey;
     private Bitmap? m_previewBitmap;           // inline file preview
     private string? m_strLoadedCustomTemplatesPath;
