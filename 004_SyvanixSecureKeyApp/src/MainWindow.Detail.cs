@@ -354,14 +354,14 @@ namespace Syvanix.SecureKey.App
             f.Title = !String.IsNullOrWhiteSpace(bundle.Subject) ? bundle.Subject : bundle.SuggestedFileName;
             // DateTimeOffset.MinValue from the parser means "no expiry known". It turns into
             // Expires = false, a null expiry time and an empty CertExpiry field.
-            f.Expires = bundle.NotAfterUtc != System.DateTimeOffset.MinValue;
-            f.ExpiryTimeUtc = bundle.NotAfterUtc == System.DateTimeOffset.MinValue ? (System.DateTime?)null : bundle.NotAfterUtc.UtcDateTime;
+            f.Expires = bundle.NotAfterUtc != DateTimeOffset.MinValue;
+            f.ExpiryTimeUtc = bundle.NotAfterUtc == DateTimeOffset.MinValue ? null : bundle.NotAfterUtc.UtcDateTime;
             f.CustomFields = new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["Issuer"] = bundle.Issuer,
                 ["Subject"] = bundle.Subject,
                 ["CertificateFile"] = bundle.SuggestedFileName,
-                ["CertExpiry"] = bundle.NotAfterUtc == System.DateTimeOffset.MinValue ? String.Empty : bundle.NotAfterUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+                ["CertExpiry"] = bundle.NotAfterUtc == DateTimeOffset.MinValue ? String.Empty : bundle.NotAfterUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
             };
 
             VaultEntry ve;

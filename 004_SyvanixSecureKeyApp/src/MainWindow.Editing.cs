@@ -197,7 +197,7 @@ namespace Syvanix.SecureKey.App
 			Exception exErr = null;
 			try
 			{
-				res = await RunSession(() => m_session.SaveOverwrite((IStatusLogger)null));
+				res = await RunSession(() => m_session.SaveOverwrite(null));
 			}
 			catch (Exception ex)
 			{
@@ -249,7 +249,7 @@ namespace Syvanix.SecureKey.App
 			ShowSaveBanner("Guardado cancelado; los cambios siguen en memoria sin guardar.", false);
 		}
 
-		string VaultSessionMsgReadOnly()
+		string ReadOnlySaveMessage()
 		{
 			return "La base está abierta en solo lectura; no se puede guardar.";
 		}
@@ -424,7 +424,7 @@ namespace Syvanix.SecureKey.App
 			}
 			if (m_session.IsReadOnly)
 			{
-				ShowSaveBanner(m_session.ReadOnlyReason ?? VaultSessionMsgReadOnly(), true);
+				ShowSaveBanner(m_session.ReadOnlyReason ?? ReadOnlySaveMessage(), true);
 				return;
 			}
 			m_groupPanelMode = mode;
@@ -603,7 +603,7 @@ namespace Syvanix.SecureKey.App
 			}
 			if (m_session.IsReadOnly)
 			{
-				ShowSaveBanner(m_session.ReadOnlyReason ?? VaultSessionMsgReadOnly(), true);
+				ShowSaveBanner(m_session.ReadOnlyReason ?? ReadOnlySaveMessage(), true);
 				return;
 			}
 			// Any earlier form is closed first, so its password box is wiped before another entry

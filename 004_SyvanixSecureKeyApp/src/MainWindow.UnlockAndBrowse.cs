@@ -686,7 +686,7 @@ namespace Syvanix.SecureKey.App
             // when there is none.
             if (m_session.IsReadOnly)
             {
-                ShowSaveBanner(m_session.ReadOnlyReason ?? VaultSessionMsgReadOnly(), fError: true);
+                ShowSaveBanner(m_session.ReadOnlyReason ?? ReadOnlySaveMessage(), fError: true);
                 return;
             }
             // The in-flight counter rises before the first await so IsBusySaving disables writing
