@@ -1,4 +1,3 @@
-using Avalonia.Interactivity;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -417,10 +416,8 @@ public partial class MainWindow
         // Emptying is only offered when the bin has rows and the session is writable and not
         // saving.
         EmptyTrashBtn.IsEnabled = !m_session.IsReadOnly && !IsBusySaving && listBin.Count > 0;
-        foreach (var veDelCapture in listBin)
+        foreach (var veCapture in listBin)
         {
-            // Per-row local for the click closure.
-            var veCapture = veDelCapture;
             var row = new Grid();
             row.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star));
             row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
