@@ -289,7 +289,7 @@ public partial class MainWindow : Window
             UpdateUiState();
             ShowSaveBanner(exErr != null
                 ? "No se pudo completar la purga: " + exErr.Message
-                : "Clave maestra cambiada. " + (pr == null ? string.Empty : pr.R10Notice),
+                : "Clave maestra cambiada. " + (pr == null ? string.Empty : pr.ResidualDataNotice),
                 exErr != null || (pr != null && pr.FailedPaths.Count > 0));
         }
         finally

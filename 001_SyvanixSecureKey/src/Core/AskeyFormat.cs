@@ -87,9 +87,9 @@ public static class AskeyFormat
         }
     }
 
-    private static string D(DateTime t) => t.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
+    private static string FormatTime(DateTime t) => t.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
 
-    private static DateTime D(XElement x, string name)
+    private static DateTime ReadTime(XElement x, string name)
     {
         string? s = (string?)x.Attribute(name);
         return string.IsNullOrEmpty(s) ? default : DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
@@ -99,15 +99,15 @@ public static class AskeyFormat
     {
         var root = new XElement("AskeyDatabase",
             new XAttribute("Name", m.Name ?? string.Empty),
-            new XAttribute("Created", D(m.CreatedUtc)),
-            new XAttribute("Modified", D(m.ModifiedUtc)),
+            new XAttribute("Created", FormatTime(m.CreatedUtc)),
+            new XAttribute("Modified", FormatTime(m.ModifiedUtc)),
             new XAttribute("RecycleBinEnabled", m.RecycleBinEnabled),
             new XAttribute("RecycleBinUuid", m.RecycleBinUuid ?? string.Empty),
-            new XAttribute("RecycleBinChanged", D(m.RecycleBinChangedUtc)),
+            new XAttribute("RecycleBinChanged", FormatTime(m.RecycleBinChangedUtc)),
             GroupToXml(m.RootGroup));
         foreach (DeletedItemRecord d in m.DeletedObjects)
         {
-            root.Add(new XElement("Deleted", new XAttribute("Uuid", d.Uuid), new XAttribute("Time", D(d.DeletionTimeUtc))));
+            root.Add(new XElement("Deleted", new XAttribute("Uuid", d.Uuid), new XAttribute("Time", FormatTime(d.DeletionTimeUtc))));
         }
         return root;
     }
@@ -118,7 +118,7 @@ public static class AskeyFormat
             new XAttribute("Uuid", g.Uuid),
             new XAttribute("Name", g.Name ?? string.Empty),
             new XAttribute("Icon", (int)g.Icon),
-            new XAttribute("Modified", D(g.LastModificationTimeUtc)),
+            new XAttribute("Modified", FormatTime(g.LastModificationTimeUtc)),
             new XElement("Notes", g.Notes ?? string.Empty));
         foreach (EntryNode e in g.Entries)
         {
@@ -135,10 +135,10 @@ public static class AskeyFormat
     {
         var x = new XElement("Entry",
             new XAttribute("Uuid", e.Uuid),
-            new XAttribute("Created", D(e.CreationTimeUtc)),
-            new XAttribute("Modified", D(e.LastModificationTimeUtc)),
+            new XAttribute("Created", FormatTime(e.CreationTimeUtc)),
+            new XAttribute("Modified", FormatTime(e.LastModificationTimeUtc)),
             new XAttribute("Expires", e.Expires),
-            new XAttribute("ExpiryTime", D(e.ExpiryTimeUtc)));
+            new XAttribute("ExpiryTime", FormatTime(e.ExpiryTimeUtc)));
         foreach (KeyValuePair<string, SecretBuffer> kv in e.Strings)
         {
             x.Add(new XElement("String", new XAttribute("Key", kv.Key), new XAttribute("Protected", kv.Value.IsProtected), kv.Value.ReadString()));
@@ -163,16 +163,16 @@ public static class AskeyFormat
         var m = new AskeyDatabaseModel
         {
             Name = (string?)x.Attribute("Name") ?? string.Empty,
-            CreatedUtc = D(x, "Created"),
-            ModifiedUtc = D(x, "Modified"),
+            CreatedUtc = ReadTime(x, "Created"),
+            ModifiedUtc = ReadTime(x, "Modified"),
             RecycleBinEnabled = (bool?)x.Attribute("RecycleBinEnabled") ?? true,
             RecycleBinUuid = (string?)x.Attribute("RecycleBinUuid") ?? string.Empty,
-            RecycleBinChangedUtc = D(x, "RecycleBinChanged"),
+            RecycleBinChangedUtc = ReadTime(x, "RecycleBinChanged"),
             RootGroup = GroupFromXml(x.Element("Group") ?? throw new InvalidDataException("La bóveda no tiene grupo raíz.")),
         };
         foreach (XElement d in x.Elements("Deleted"))
         {
-            m.DeletedObjects.Add(new DeletedItemRecord { Uuid = (string?)d.Attribute("Uuid") ?? string.Empty, DeletionTimeUtc = D(d, "Time") });
+            m.DeletedObjects.Add(new DeletedItemRecord { Uuid = (string?)d.Attribute("Uuid") ?? string.Empty, DeletionTimeUtc = ReadTime(d, "Time") });
         }
         return m;
     }
@@ -184,7 +184,7 @@ public static class AskeyFormat
             Uuid = (string?)x.Attribute("Uuid") ?? string.Empty,
             Name = (string?)x.Attribute("Name") ?? string.Empty,
             Icon = (SecureKeyIcon)((int?)x.Attribute("Icon") ?? 0),
-            LastModificationTimeUtc = D(x, "Modified"),
+            LastModificationTimeUtc = ReadTime(x, "Modified"),
             Notes = (string?)x.Element("Notes") ?? string.Empty,
         };
         foreach (XElement e in x.Elements("Entry"))
@@ -203,10 +203,10 @@ public static class AskeyFormat
         var e = new EntryNode
         {
             Uuid = (string?)x.Attribute("Uuid") ?? string.Empty,
-            CreationTimeUtc = D(x, "Created"),
-            LastModificationTimeUtc = D(x, "Modified"),
+            CreationTimeUtc = ReadTime(x, "Created"),
+            LastModificationTimeUtc = ReadTime(x, "Modified"),
             Expires = (bool?)x.Attribute("Expires") ?? false,
-            ExpiryTimeUtc = D(x, "ExpiryTime"),
+            ExpiryTimeUtc = ReadTime(x, "ExpiryTime"),
             Tags = x.Elements("Tag").Select(t => t.Value).ToList(),
         };
         foreach (XElement s in x.Elements("String"))

@@ -62,8 +62,7 @@ public static class KeyFileMaterial
             {
                 try
                 {
-                    var twoHex = Convert.FromHexString(asciiTrim);
-                    return twoHex;
+                    return Convert.FromHexString(asciiTrim);
                 }
                 catch
                 {
@@ -90,8 +89,7 @@ public static class KeyFileMaterial
 
         try
         {
-            var t = ByteUtil.Utf8.GetString(raw).Trim();
-            return t;
+            return ByteUtil.Utf8.GetString(raw).Trim();
         }
         catch
         {
@@ -249,7 +247,7 @@ public static class KeyFileMaterial
     /// <summary>Crea un fichero .keyx XML v2 con 32 B (256 bit); crea la carpeta de destino si falta.</summary>
     public static void CreateXmlV2KeyFile(string targetPath)
     {
-        var key = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
+        var key = RandomNumberGenerator.GetBytes(32);
         try
         {
             // The Hash attribute holds the first 4 bytes of SHA-256 of the key as 8 hex chars,

@@ -350,7 +350,7 @@ public sealed class VaultEntry
     }
 }
 
-/// <summary>Petición de alta/edición para aplicar en el .kdbx.</summary>
+/// <summary>Petición de alta/edición para aplicar en el .askey.</summary>
 public sealed class VaultEntryFields
 {
     public string Title { get; set; }
@@ -445,8 +445,8 @@ public sealed class VaultPurgeResult
     /// <summary>No borradas: motivo corto (bloqueado, etc.).</summary>
     public IList<string> FailedPaths { get; internal set; } = new List<string>();
 
-    /// <summary>Texto breve tipo R10 (si aplica).</summary>
-    public string R10Notice { get; internal set; } = string.Empty;
+    /// <summary>Aviso breve sobre restos en SSD o copias del sistema (si aplica).</summary>
+    public string ResidualDataNotice { get; internal set; } = string.Empty;
 
     public string Message { get; internal set; } = string.Empty;
 }
@@ -486,9 +486,9 @@ public sealed class VaultOpenResult
     public bool Opened { get; internal set; }
     public bool ReadOnly { get; internal set; }
     public IList<VaultRecoveryOffer> Offers { get; internal set; } = new List<VaultRecoveryOffer>().AsReadOnly();
-    /// <summary>Siempre se devuelven (R9) aunque <see cref="Opened" /> sea false.</summary>
+    /// <summary>Siempre se devuelven aunque <see cref="Opened" /> sea false.</summary>
     public IList<string> Notices { get; internal set; } = new List<string>();
-    /// <summary>Causa del fallo si no se abrió (.kdbx a medias, clave incorrecta, etc.).</summary>
+    /// <summary>Causa del fallo si no se abrió (.askey a medias, clave incorrecta, etc.).</summary>
     public Exception? Error { get; internal set; }
 }
 

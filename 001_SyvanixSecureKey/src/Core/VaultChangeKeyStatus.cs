@@ -1,7 +1,7 @@
 namespace Syvanix.SecureKey.Core;
 
 /// <summary>
-/// Resultado del cambio de clave maestra sobre un .ddsk existente.
+/// Resultado del cambio de clave maestra sobre un .askey existente.
 /// </summary>
 public enum VaultChangeKeyStatus
 {

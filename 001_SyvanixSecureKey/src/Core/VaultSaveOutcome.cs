@@ -1,7 +1,7 @@
 namespace Syvanix.SecureKey.Core;
 
 /// <summary>
-/// Resultado del guardado de un .ddsk.
+/// Resultado del guardado de un .askey.
 /// </summary>
 public enum VaultSaveOutcome
 {

@@ -794,7 +794,7 @@ public sealed class VaultSession
     public VaultPurgeResult ExecuteConfirmedPurge(IList<string> pathsToPurge, bool refreshBak = true)
     {
         VaultPurgeResult result = new VaultPurgeResult();
-        result.R10Notice = "Aviso (R10): los soportes SSD (TRIM) o copias del sistema pueden conservar sectores previos fuera de SYVANIX SecureKey.";
+        result.ResidualDataNotice = "Aviso (R10): los soportes SSD (TRIM) o copias del sistema pueden conservar sectores previos fuera de SYVANIX SecureKey.";
         if (pathsToPurge != null)
         {
             foreach (string filePath in pathsToPurge)
@@ -826,8 +826,8 @@ public sealed class VaultSession
             }
         }
         result.Message = result.FailedPaths.Count == 0
-            ? "Purga completada. " + result.R10Notice
-            : "Purga parcial con errores. " + result.R10Notice;
+            ? "Purga completada. " + result.ResidualDataNotice
+            : "Purga parcial con errores. " + result.ResidualDataNotice;
         return result;
     }
 
@@ -1892,7 +1892,7 @@ public sealed class VaultSession
                 long remaining = safeLen;
                 while (remaining > 0)
                 {
-                    int chunk = (int)Math.Min((long)fillBuffer.Length, remaining);
+                    int chunk = (int)Math.Min(fillBuffer.Length, remaining);
                     fs.Write(fillBuffer, 0, chunk);
                     remaining -= chunk;
                 }
