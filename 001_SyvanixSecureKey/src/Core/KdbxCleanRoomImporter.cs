@@ -372,8 +372,8 @@ public static class KdbxCleanRoomImporter
             CreatedUtc = DateTime.UtcNow,
             ModifiedUtc = DateTime.UtcNow,
         };
-        string bin0 = Uuid(meta.Element("RecycleBinUUID"));
-        model.RecycleBinUuid = bin0.Trim('0').Length == 0 || model.RootGroup.FindGroup(bin0) is null ? string.Empty : bin0;
+        string recycleBinUuid = Uuid(meta.Element("RecycleBinUUID"));
+        model.RecycleBinUuid = recycleBinUuid.Trim('0').Length == 0 || model.RootGroup.FindGroup(recycleBinUuid) is null ? string.Empty : recycleBinUuid;
         foreach (XElement d in file.Element("Root")!.Element("DeletedObjects")?.Elements("DeletedObject") ?? Enumerable.Empty<XElement>())
         {
             model.DeletedObjects.Add(new DeletedItemRecord { Uuid = Uuid(d.Element("UUID")), DeletionTimeUtc = Time(d.Element("DeletionTime")) });

@@ -335,14 +335,14 @@ public sealed class VaultSession
         {
             // The restored target is read and decrypted again so the session hash matches the file
             // actually in place.
-            byte[] enc2 = File.ReadAllBytes(targetPath);
-            byte[] h2 = SHA256.HashData(enc2);
-            AskeyDatabaseModel m2 = AskeyFormat.DecryptDatabase(enc2, key);
-            ByteUtil.ZeroMemory(enc2);
-            m_db = m2;
+            byte[] restoredBytes = File.ReadAllBytes(targetPath);
+            byte[] restoredHash = SHA256.HashData(restoredBytes);
+            AskeyDatabaseModel restoredModel = AskeyFormat.DecryptDatabase(restoredBytes, key);
+            ByteUtil.ZeroMemory(restoredBytes);
+            m_db = restoredModel;
             m_key = key.Clone();
             FilePath = targetPath;
-            m_expectedSha256 = h2;
+            m_expectedSha256 = restoredHash;
             AcquireSessionLockOrReadOnly(targetPath, result);
             result.Opened = true;
             result.ReadOnly = IsReadOnly;
@@ -1439,7 +1439,7 @@ public sealed class VaultSession
             {
                 // The type id is normalised through the catalog before storing. A new entry with
                 // no type defaults to "login".
-                e.SetField("_securekey_type", false, Syvanix.SecureKey.Shared.EntryTypeCatalog.ResolveEffectiveTypeId(f.TypeId));
+                e.SetField("_securekey_type", false, EntryTypeCatalog.ResolveEffectiveTypeId(f.TypeId));
             }
             else if (isNew && !e.Strings.ContainsKey("_securekey_type"))
             {
@@ -1513,7 +1513,7 @@ public sealed class VaultSession
             Url = e.ReadField("URL"),
             Notes = e.ReadField("Notes"),
             GroupPath = e.ParentGroup != null ? e.ParentGroup.GetFullPath("/", false) : string.Empty,
-            TypeId = Syvanix.SecureKey.Shared.EntryTypeCatalog.ResolveEffectiveTypeId(rawType),
+            TypeId = EntryTypeCatalog.ResolveEffectiveTypeId(rawType),
             CustomSchemaJson = schema,
             LastModificationUtc = e.LastModificationTimeUtc,
             Expires = e.Expires,

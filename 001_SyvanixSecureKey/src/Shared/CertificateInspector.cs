@@ -421,7 +421,7 @@ public static class CertificateInspector
         }
 
         // Fall back to the bundle's metadata where the inspection left identity fields empty.
-        var import = new AinCertBundleImport
+        return new AinCertBundleImport
         {
             Schema = schema,
             Subject = string.IsNullOrEmpty(inspection.Subject) ? (GetStringCI(root, "Subject") ?? string.Empty) : inspection.Subject,
@@ -442,8 +442,6 @@ public static class CertificateInspector
             HasPrivateKey = hasPrivateKey || pfxBytes.Length > 0,
             Inspection = inspection,
         };
-
-        return import;
     }
 
     /// <summary>
