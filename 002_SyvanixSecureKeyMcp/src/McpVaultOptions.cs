@@ -4,11 +4,11 @@ using System.Diagnostics;
 namespace Syvanix.SecureKey.Mcp;
 
 /// <summary>
-/// Configuration for the McpVaultServer plugin.
+/// Configuration for the securekey-mcp server.
 /// </summary>
 public sealed class McpVaultOptions
 {
-    /// <summary>Path to the .skey vault file.</summary>
+    /// <summary>Path to the .askey vault file.</summary>
     public string VaultPath { get; set; } = string.Empty;
 
     /// <summary>
