@@ -351,16 +351,16 @@ internal static class SetupEngine
         Type shellType = Type.GetTypeFromProgID("WScript.Shell");
         object shell = Activator.CreateInstance(shellType);
         object shortcut = shellType.InvokeMember("CreateShortcut",
-            System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+            BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
         Type scType = shortcut.GetType();
-        scType.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty,
+        scType.InvokeMember("TargetPath", BindingFlags.SetProperty,
             null, shortcut, new object[] { target });
-        scType.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty,
+        scType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty,
             null, shortcut, new object[] { workDir });
-        scType.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty,
+        scType.InvokeMember("IconLocation", BindingFlags.SetProperty,
             null, shortcut, new object[] { target + ",0" });
-        scType.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty,
+        scType.InvokeMember("Description", BindingFlags.SetProperty,
             null, shortcut, new object[] { "SYVANIX SecureKey — Boveda Criptografica Soberana" });
-        scType.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, shortcut, null);
+        scType.InvokeMember("Save", BindingFlags.InvokeMethod, null, shortcut, null);
     }
 }

@@ -24,15 +24,15 @@ internal static class SetupProgram
         {
             // Switches may begin with '/' or '-' (or both); null arguments are treated as empty,
             // and unknown switches are ignored.
-            var a = (args[i] ?? "").TrimStart('/', '-');
-            var l = a.ToLowerInvariant();
-            if (l == "s" || l == "silent") { silent = true; continue; }
-            if (l == "uninstall") { uninst = true; continue; }
-            if (l == "no-shortcuts") { SetupEngine.NoShortcuts = true; continue; }
+            var arg = (args[i] ?? "").TrimStart('/', '-');
+            var name = arg.ToLowerInvariant();
+            if (name == "s" || name == "silent") { silent = true; continue; }
+            if (name == "uninstall") { uninst = true; continue; }
+            if (name == "no-shortcuts") { SetupEngine.NoShortcuts = true; continue; }
             // The two-word form consumes the next argument as the folder; with no following
             // argument it is ignored.
-            if (l == "install-dir" && i + 1 < args.Length) { SetupEngine.CustomInstallDir = args[++i]; continue; }
-            if (l.StartsWith("install-dir=", StringComparison.Ordinal)) { SetupEngine.CustomInstallDir = a.Substring("install-dir=".Length).Trim('"'); continue; }
+            if (name == "install-dir" && i + 1 < args.Length) { SetupEngine.CustomInstallDir = args[++i]; continue; }
+            if (name.StartsWith("install-dir=", StringComparison.Ordinal)) { SetupEngine.CustomInstallDir = arg.Substring("install-dir=".Length).Trim('"'); continue; }
         }
 
         if (silent)

@@ -250,7 +250,7 @@ internal sealed class SetupWizardForm : Form
         catch { }
         card.Controls.Add(icon);
 
-        var t1 = new Label
+        var productTitle = new Label
         {
             Text = "SYVANIX SecureKey 1.0.0",
             Font = new Font("Segoe UI", 18F, FontStyle.Bold),
@@ -258,7 +258,7 @@ internal sealed class SetupWizardForm : Form
             AutoSize = true,
             Location = new Point(134, 22)
         };
-        var t2 = new Label
+        var productSummary = new Label
         {
             Text = "Boveda criptografica soberana (.askey AES-256-GCM + PBKDF2-HMAC-SHA512).\r\n" +
                    "Motor clean-room .NET 10, importador directo .kdbx, 32 categorias, 18 tipos de secreto,\r\n" +
@@ -267,8 +267,8 @@ internal sealed class SetupWizardForm : Form
             Size = new Size(575, 64),
             Location = new Point(136, 62)
         };
-        card.Controls.Add(t1);
-        card.Controls.Add(t2);
+        card.Controls.Add(productTitle);
+        card.Controls.Add(productSummary);
 
         var lic = CreateCard(_pStep0, 0, 166, 736, 158);
         var licTitle = new Label
@@ -481,7 +481,7 @@ internal sealed class SetupWizardForm : Form
         {
             if (!_uninstallMode && _chkLaunch.Checked)
             {
-                var exe = Path.Combine(_txtDir.Text.Trim(), "SYVANIX-SecureKey.exe");
+                var exe = Path.Combine(_txtDir.Text.Trim(), SetupEngine.MainExe);
                 // Launch is best-effort: a missing exe or a start failure is ignored and the
                 // wizard closes anyway.
                 if (File.Exists(exe))
